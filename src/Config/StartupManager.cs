@@ -21,7 +21,7 @@ internal static class StartupManager
         using RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKeyPath, writable: true)!;
         if (enabled)
         {
-            string? exePath = Environment.ProcessPath;
+            string? exePath = Application.ExecutablePath;
             if (!string.IsNullOrEmpty(exePath))
             {
                 // The path is quoted so Windows runs it correctly when it contains spaces.

@@ -123,7 +123,7 @@ public sealed class JournalTailer : IDisposable
 
                 var consumedText = content[..(lastNewlineIndex + 1)];
                 // Empty pieces from "\n\n" are dropped before counting lines.
-                var lines = consumedText.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+                var lines = consumedText.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var rawLine in lines)
                 {

@@ -1,0 +1,50 @@
+namespace EDCompanion.Reader.Tests;
+
+/// <summary>
+/// The reader's files under the test run's HOME (a temporary folder), emptied before and after each test.
+/// </summary>
+public sealed class ReaderHome : IDisposable
+{
+    private static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+    private static readonly string ConfigDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EDCompanion");
+
+    public string JournalDirectory { get; } = Path.Combine(Home, "Saved Games", "Frontier Developments", "Elite Dangerous");
+
+    public ReaderHome()
+    {
+        if (!Home.StartsWith(Path.GetTempPath().TrimEnd('/')))
+        {
+            throw new InvalidOperationException($"HOME ({Home}) must be a temporary folder: see the README's test command.");
+        }
+        Dispose();
+        Directory.CreateDirectory(JournalDirectory);
+    }
+
+    public void AppendJournal(string fileName, string text) => File.AppendAllText(Path.Combine(JournalDirectory, fileName), text);
+
+    public static bool WaitUntil(Func<bool> condition, double seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+            {
+                return false;
+            }
+            Application.DoEvents();
+            Thread.Sleep(50);
+        }
+        return true;
+    }
+
+    public void Dispose()
+    {
+        foreach (var directory in new[] { ConfigDirectory, JournalDirectory })
+        {
+            if (Directory.Exists(directory))
+            {
+                Directory.Delete(directory, recursive: true);
+            }
+        }
+    }
+}
