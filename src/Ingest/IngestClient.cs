@@ -16,7 +16,7 @@ public sealed class IngestClient : IDisposable
     {
         _http = new HttpClient
         {
-            BaseAddress = new Uri(ApiBaseUrl),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("EDCOMPANION_API_URL") ?? ApiBaseUrl),
             Timeout = TimeSpan.FromSeconds(10)
         };
         _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", config.ApiKey);
