@@ -1,3 +1,5 @@
+using Microsoft.Win32;
+
 namespace EDCompanion.Reader.Tests;
 
 /// <summary>
@@ -5,10 +7,12 @@ namespace EDCompanion.Reader.Tests;
 /// </summary>
 public sealed class ReaderHome : IDisposable
 {
+    private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     private static readonly string ConfigDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EDCompanion");
 
     public string JournalDirectory { get; } = Path.Combine(Home, "Saved Games", "Frontier Developments", "Elite Dangerous");
+    public string StatePath { get; } = Path.Combine(ConfigDirectory, "state.json");
 
     public ReaderHome()
     {
@@ -20,8 +24,34 @@ public sealed class ReaderHome : IDisposable
         Directory.CreateDirectory(JournalDirectory);
     }
 
+    public static object? RunValue
+    {
+        get
+        {
+            using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath);
+            return key?.GetValue("EDCompanionReader");
+        }
+        set
+        {
+            using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath);
+            if (value is null)
+            {
+                key.DeleteValue("EDCompanionReader", throwOnMissingValue: false);
+            }
+            else
+            {
+                key.SetValue("EDCompanionReader", value);
+            }
+        }
+    }
+
     public void AppendJournal(string fileName, string text) => File.AppendAllText(Path.Combine(JournalDirectory, fileName), text);
 
+    public void Write(string fileName, string text) => File.WriteAllText(Path.Combine(JournalDirectory, fileName), text);
+
+    /// <summary>
+    /// Pumps the UI thread's messages until the condition holds or the time is up; false when it never held.
+    /// </summary>
     public static bool WaitUntil(Func<bool> condition, double seconds = 10)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
@@ -31,7 +61,10 @@ public sealed class ReaderHome : IDisposable
             {
                 return false;
             }
-            Application.DoEvents();
+            if (Thread.CurrentThread == TrayReader.UiThread)
+            {
+                Application.DoEvents();
+            }
             Thread.Sleep(50);
         }
         return true;
@@ -46,5 +79,6 @@ public sealed class ReaderHome : IDisposable
                 Directory.Delete(directory, recursive: true);
             }
         }
+        RunValue = null;
     }
 }
