@@ -1,3 +1,5 @@
+using EDCompanion.Reader.Config;
+using EDCompanion.Reader.Journal;
 using Microsoft.Win32;
 
 namespace EDCompanion.Reader.Tests;
@@ -9,9 +11,9 @@ public sealed class ReaderHome : IDisposable
 {
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-    private static readonly string ConfigDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EDCompanion");
+    private static readonly string ConfigDirectory = Path.GetDirectoryName(ReaderConfig.ConfigPath)!;
 
-    public string JournalDirectory { get; } = Path.Combine(Home, "Saved Games", "Frontier Developments", "Elite Dangerous");
+    public string JournalDirectory { get; } = JournalLocator.GetJournalDirectory();
     public string StatePath { get; } = Path.Combine(ConfigDirectory, "state.json");
 
     public ReaderHome()
